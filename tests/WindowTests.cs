@@ -24,7 +24,7 @@ namespace VirgaPreview
             readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
             internal Driver(bool saved = false)
             {
-                // Without a saved choice the window does not connect at start.
+                // Without a saved choice the window does not connect at start; none is left behind.
                 if (!saved) File.Delete(Path.Combine(Engine.Data, "last-device.json"));
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 // Closes each message box and keeps its text (Mono's MessageBoxForm holds it).
@@ -52,6 +52,7 @@ namespace VirgaPreview
             {
                 if (!Window.IsDisposed) Menu("quit").PerformClick();
                 closer.Dispose();
+                File.Delete(Path.Combine(Engine.Data, "last-device.json"));
             }
         }
 
