@@ -29,7 +29,7 @@ namespace VirgaPreview
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 // Closes each message box and keeps its text (Mono's MessageBoxForm holds it).
                 closer.Tick += (a, b) => { foreach (var box in Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "MessageBoxForm").ToList()) {
-                    Warnings.Add((string)Get<string>(box, "msgbox_text")); box.Close(); } };
+                    Warnings.Add(Get<string>(box, "msgbox_text")); box.Close(); } };
                 closer.Start();
                 Window = new VirgaWindow(); Window.Show();
                 Until(() => !Get<bool>("busy"));
@@ -42,9 +42,9 @@ namespace VirgaPreview
                 for (var watch = Stopwatch.StartNew(); !done() && watch.Elapsed.TotalSeconds < 20;) { Application.DoEvents(); Thread.Sleep(20); }
                 Assert.True(done());
             }
-            internal void Connect(string login, string password)
+            internal void Connect()
             {
-                Get<TextBox>("networkInput").Text = "pilot"; Get<TextBox>("loginInput").Text = login; Get<TextBox>("passwordInput").Text = password;
+                Get<TextBox>("networkInput").Text = "pilot"; Get<TextBox>("loginInput").Text = "carol"; Get<TextBox>("passwordInput").Text = "carol-pass";
                 Get<Button>("connect").PerformClick();
                 Until(() => !Get<bool>("busy"));
             }
@@ -105,7 +105,7 @@ namespace VirgaPreview
         public void ConnectReachesTheLighthouseAndDisconnectStops()
         {
             using (var driver = new Driver()) {
-                driver.Connect("carol", "carol-pass");
+                driver.Connect();
                 Assert.Empty(driver.Warnings);
                 var tunnel = driver.Get<Process>("tunnel");
                 driver.Until(() => driver.Get<string>("state") == "connected");
@@ -142,7 +142,7 @@ namespace VirgaPreview
             using (var driver = new Driver()) {
                 try {
                     driver.Get<Button>("en").PerformClick();
-                    driver.Connect("carol", "carol-pass");
+                    driver.Connect();
                     var address = driver.Get<TextBox>("peer");
                     address.Text = "10.203.41.14";
                     driver.Get<Button>("check").PerformClick();
