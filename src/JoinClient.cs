@@ -52,7 +52,7 @@ namespace VirgaPreview
             // An empty password means renewal, which needs the identity left by an earlier join.
             var renewing = string.IsNullOrEmpty(password);
             if (renewing && !File.Exists(identity)) throw new PreviewError("credentials");
-            var request = File.ReadAllText(engine.MakeRequest(folder));
+            var publicKey = File.ReadAllText(engine.MakeRequest(folder));
             if (!File.Exists(identity)) {
                 // 32 random bytes, stored under current-user DPAPI. They are sent as a
                 // 64-character lowercase hex device id.
@@ -60,9 +60,9 @@ namespace VirgaPreview
                 using (var random = RandomNumberGenerator.Create()) random.GetBytes(secret);
                 File.WriteAllBytes(identity, ProtectedData.Protect(secret, null, DataProtectionScope.CurrentUser));
             }
-            var nonce = BitConverter.ToString(ProtectedData.Unprotect(File.ReadAllBytes(identity), null, DataProtectionScope.CurrentUser)).Replace("-", "").ToLowerInvariant();
+            var device = BitConverter.ToString(ProtectedData.Unprotect(File.ReadAllBytes(identity), null, DataProtectionScope.CurrentUser)).Replace("-", "").ToLowerInvariant();
             IDictionary<string, object> response;
-            try { response = Http.Read(new Uri(Endpoint(), renewing ? "/api/renew" : "/api/join"), new { network, login, password, device = nonce, publicKey = request }); }
+            try { response = Http.Read(new Uri(Endpoint(), renewing ? "/api/renew" : "/api/join"), new { network, login, password, device, publicKey }); }
             catch (System.Net.WebException error) {
                 using (var rejected = error.Response as System.Net.HttpWebResponse) {
                     // 400, 401 and 403 mean bad credentials or access used elsewhere. 429 means
