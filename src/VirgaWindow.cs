@@ -52,9 +52,9 @@ namespace VirgaPreview
             var header = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0, 0, 0, 8) };
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            var value = Label(25, true); value.Text = "Virga Mesh";
+            var title = Label(25, true); title.Text = "Virga Mesh";
             var subtitle = Label(10, false); subtitle.ForeColor = Muted; NameCopy(subtitle, "preview");
-            header.Controls.Add(Flow(value, subtitle, true), 0, 0);
+            header.Controls.Add(Flow(title, subtitle, true), 0, 0);
             header.Controls.Add(Flow(ru, en), 1, 0);
             ru.Click += (a, b) => SetLanguage(false); en.Click += (a, b) => SetLanguage(true);
             page.Controls.Add(header, 0, 0);
