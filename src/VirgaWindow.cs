@@ -261,8 +261,7 @@ namespace VirgaPreview
                 {
                     candidate = cached; Append(T("usingCache") + " " + candidate.Version);
                 }
-                var download = candidate;
-                try { await Task.Run(() => engine.InstallRelease(download)); }
+                try { await Task.Run(() => engine.InstallRelease(candidate)); }
                 catch
                 {
                     // Install failure falls back to the cached release only if one exists and
@@ -272,8 +271,7 @@ namespace VirgaPreview
                 // Covers the fallback above: the cached candidate is installed here.
                 if (!engine.Loaded)
                 {
-                    var fallback = candidate;
-                    await Task.Run(() => engine.InstallRelease(fallback));
+                    await Task.Run(() => engine.InstallRelease(candidate));
                     Append(T("usingCache") + " " + candidate.Version);
                 }
                 state = "starting"; RefreshState();
