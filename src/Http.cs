@@ -71,7 +71,7 @@ namespace VirgaPreview
         internal static IDictionary<string, object> Read(Uri url, object body = null)
         {
             using (var response = new MemoryStream()) {
-                Transfer(url, response, 1024 * 1024, body == null ? null : Encoding.UTF8.GetBytes(Json.Serialize(body)));
+                Transfer(url, response, Json.MaxJsonLength, body == null ? null : Encoding.UTF8.GetBytes(Json.Serialize(body)));
                 return Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(response.ToArray()));
             }
         }
